@@ -1,0 +1,11 @@
+/*
+ * Holds an asset's state and validity, with any error found.
+ */
+namespace Drarovo.Core;
+
+public sealed record ModState(Asset Asset, string State, bool Valid, Exception? Error = null);
+
+public sealed class ModReadException : IOException
+{
+    public string Path { get; }
+}
