@@ -1,9 +1,8 @@
 /*
- * Enums for a package row's state and for its primary action.
+ * Enum for a package row's primary action; the row state is declared in EvveraRows.cs.
  */
 using System.Runtime.CompilerServices;
 
 namespace Drarovo.App;
 
-public enum EvveraRowState { Unknown, Missing, Verified, Damaged, Downloading, Hashing, Paused, Waiting }
 public enum EvveraPrimaryAction { None, Install, CompleteInstallation, Update, InstallAndUpdate }

@@ -97,7 +97,7 @@ public static class InstanceControl
             try
             {
                 string pipeName = LauncherInstanceIdentity.ActivationPipeName(
-                    runElevated: false, installDirectory: null);
+                    sandbox: false, sandboxRoot: null);
                 using var client = new NamedPipeClientStream(
                     ".", pipeName, PipeDirection.InOut,
                     PipeOptions.Asynchronous, TokenImpersonationLevel.Identification);

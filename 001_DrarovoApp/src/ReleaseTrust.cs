@@ -9,7 +9,7 @@ static class ReleaseTrust
 {
     internal const bool RemoteEnabled = true;
     internal const string ManifestUrl = "https://downloads.vendor.example/launcher/manifest.json";
-    internal const string RemoteEnvelopeUrl = "https://downloads.vendor.example/launcher/latest.json";
+    internal const string RemoteEnvelopeUrl = "https://downloads.catalog.example/launcher/latest.json";
     internal const string AtsOriginalEnvelopeUrl = "https://downloads.vendor.example/ats-original/latest.json";
     internal const bool ProfilesRemoteEnabled = true;
     internal const string ProfilesEnvelopeUrl = "https://downloads.vendor.example/profiles/latest.json";

@@ -12,7 +12,11 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace Drarovo.Core;
-public sealed record Asset(string Name,long Size,string Sha256,string Url);
+public sealed record Asset(string Name,long Size,string Sha256,string Url)
+{
+ /// <summary>The full path of this asset's copy in folder when it passes Integrity.Matches, else null.</summary>
+ public async Task<string?> Find(string folder,CancellationToken ct=default){var path=SafePath.Inside(folder,Name);return await Integrity.Matches(path,Size,Sha256,ct)?path:null;}
+}
 public sealed record ProfileAsset(string Name,long Size,string Sha256,string Url,string Folder,List<Asset> Files);
 public sealed record Catalog(int SchemaVersion,long Sequence,string Release,DateTimeOffset ExpiresUtc,string AtsVersion,List<Asset> Mods,ProfileAsset Profile);
 public static class Policy
@@ -204,4 +208,6 @@ public static class Integrity
   // returns false if the lengths differ.
   var actual=await SHA256.HashDataAsync(stream,ct);return CryptographicOperations.FixedTimeEquals(actual,Convert.FromHexString(hash));
  }
+ /// <summary>True only for "bytes offset-(size-1)/size": a resumed body that runs from the offset to the last signed byte.</summary>
+ public static bool ValidContentRange(System.Net.Http.Headers.ContentRangeHeaderValue? range,long offset,long size)=>range is not null&&range.Unit=="bytes"&&range.From==offset&&range.To==size-1&&range.Length==size;
 }

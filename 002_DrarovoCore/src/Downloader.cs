@@ -27,18 +27,18 @@ public sealed class Downloader(HttpClient http, Action guard)
         // A copy that asset.Find accepts in the cache is returned at once, with no network
         // request.
         if (await asset.Find(cache) is { } existing) return existing;
-        var final = SafePath.Full(cache, asset.Path);
+        var final = SafePath.Inside(cache, asset.Name);
         // A file at the final path that Find rejected is removed, along with its checkpoint, so it
         // cannot be mistaken for a finished download.
         if (File.Exists(final)) { TryDelete(final); TryDelete(final + ".checkpoint"); }
-        var part = SafePath.Full(bundle, asset.Path + ".download");
+        var part = SafePath.Inside(bundle, asset.Name + ".download");
         var resumedCount = await RecoverCheckpoint(part, final + ".checkpoint", asset.Size, ct);
         long offset = resumedCount;
         using var request = new HttpRequestMessage(HttpMethod.Get, asset.Url);
         // If the recovered bytes already pass Integrity.Matches against the asset hash, the
         // download finishes without sending the request.
         if (offset > 0 && await Integrity.Matches(part, offset, asset.Sha256, ct))
-            return await Finish(part, asset, progress, ct);
+            return await Finish(part, final + ".checkpoint", asset, progress, ct);
         if (offset > 0) request.Headers.Range = new(offset, null);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (asset.Size == 0 && response.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -57,7 +57,7 @@ public sealed class Downloader(HttpClient http, Action guard)
         response.EnsureSuccessStatusCode();
         await using var input = await response.Content.ReadAsStreamAsync(ct);
         await Write(input, part, final + ".checkpoint", asset, offset, progress, ct);
-        return await Finish(part, asset, progress, ct);
+        return await Finish(part, final + ".checkpoint", asset, progress, ct);
     }
 
     private async Task Write(Stream input, string part, string checkpoint, Asset a, long offset, IProgress<Transfer>? progress, CancellationToken ct)
@@ -193,14 +193,19 @@ public sealed class Downloader(HttpClient http, Action guard)
     /// </summary>
     private static void TryDelete(string file) { try { if (File.Exists(file)) File.Delete(file); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
 
-    private static async Task<string> Finish(string part, Asset a, IProgress<Transfer>? progress, CancellationToken ct)
+    private static async Task<string> Finish(string part, string checkpoint, Asset a, IProgress<Transfer>? progress, CancellationToken ct)
     {
         // Before this report, the byte counters are set to the full size and the rate to zero,
         // because only the hash check remains.
         progress?.Report(new(a.Name, a.Size, a.Size, 0, "Verificando SHA-256"));
+        // Wrong bytes are not kept: resuming them would only fail the same check again, so the
+        // partial and its checkpoint go and Reparar downloads the file anew.
         if (!await Integrity.Matches(part, a.Size, a.Sha256, ct))
+        {
+            TryDelete(part); TryDelete(checkpoint);
             throw new InvalidDataException("SHA-256 incorrecto. El archivo no se instalará; Reparar permite descargarlo de nuevo.");
-        TryDelete(part + ".checkpoint");
+        }
+        TryDelete(checkpoint);
         progress?.Report(new(a.Name, a.Size, a.Size, 0, "Verificado"));
         return part;
     }

@@ -36,6 +36,12 @@ public sealed class RedirectedModFolderException : IOException
     /// </summary>
     public string ModPath { get; }
     public string Target { get; }
+
+    public RedirectedModFolderException(string modPath, string target, string reason) : base(reason)
+    {
+        ModPath = modPath;
+        Target = target;
+    }
 }
 
 public static class ModFolder

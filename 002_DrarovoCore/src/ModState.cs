@@ -8,4 +8,6 @@ public sealed record ModState(Asset Asset, string State, bool Valid, Exception? 
 public sealed class ModReadException : IOException
 {
     public string Path { get; }
+
+    public ModReadException(string path, string message, Exception? inner = null) : base(message, inner) => Path = path;
 }
