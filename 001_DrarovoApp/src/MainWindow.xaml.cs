@@ -1,7 +1,7 @@
 /*
  * The launcher's main window: one ModRow per official Evvera mod, ordered with the favourites
  * first, the primary action that EvveraActionPolicy picks, the Evvera profile line, the game
- * version and the theme and language choices. It resolves the mod folder (asking
+ * version, the theme and language choices and the 3D viewer. It resolves the mod folder (asking
  * consent for a redirected one), reads the bundled catalog and, outside sandbox, the remote one,
  * scans with Installer and runs one operation at a time; Pausar cancels the running install and
  * Reanudar starts it again from the partial file. A write that Windows denies offers a restart as
@@ -19,6 +19,10 @@ namespace Drarovo.App;
 
 public partial class MainWindow : Window
 {
+    private static readonly VehicleViewerModel[] ViewerModels =
+    [
+        new("camion-evvera", "camion-evvera.glb", "Camión Evvera", "Modelo 3D del camión Evvera", "45deg 70deg 12m", "0m 1.5m 0m", "30deg")
+    ];
     private readonly HttpClient http;
     private readonly bool sandbox;
     private readonly string root;
@@ -30,11 +34,12 @@ public partial class MainWindow : Window
     /// Rows paused by the user, with the percent they had; a scan leaves them "En pausa".
     /// </summary>
     private readonly Dictionary<string, double> paused = new(StringComparer.Ordinal);
+    private readonly VehicleViewerHost viewer;
     private Catalog? catalog;
     private string? modDirectory;
     private Task? operation;
     private CancellationTokenSource? cancellation;
-    private bool released;
+    private bool released, viewerShown;
     /// <summary>
     /// Source-language texts of the code-built labels, rendered again on a language change.
     /// </summary>
@@ -51,6 +56,8 @@ public partial class MainWindow : Window
         foreach (var row in rows) shown.Add(row);
         RowsList.ItemsSource = shown;
         Reorder();
+        viewer = new VehicleViewerHost(ViewerView, ViewerModels, ViewerModels[0].Id);
+        viewer.StateChanged += _ => RefreshTexts();
         ThemeBox.ItemsSource = ThemePalette.Names;
         ThemeBox.SelectedItem = theme;
         ThemeBox.SelectionChanged += Theme_Changed;
@@ -157,6 +164,8 @@ public partial class MainWindow : Window
         StatusText.Text = Localization.T(status);
         ProfileStatusText.Text = Localization.T(profileStatus);
         GameVersionText.Text = Localization.T(gameVersion);
+        ViewerButton.Content = Localization.T(viewerShown ? "Ocultar visor 3D" : "Mostrar visor 3D");
+        ViewerStatusText.Text = Localization.T(viewer.State switch { VehicleViewerState.Loading => "Cargando modelo 3D…", VehicleViewerState.Failed => "Visor no disponible", _ => "" });
         var states = rows.Select(r => r.State).ToList();
         if (states.Any(s => s is not (EvveraRowState.Verified or EvveraRowState.Missing or EvveraRowState.Damaged)))
         {
@@ -332,7 +341,15 @@ public partial class MainWindow : Window
         if (LanguageBox.SelectedItem is not ComboBoxItem { Tag: string language }) return;
         Localization.Set(language);
         foreach (var row in rows) row.RefreshLanguage();
+        viewer.SetLanguage(Localization.Language);
         RefreshTexts();
+    }
+
+    private async void Viewer_Click(object sender, RoutedEventArgs e)
+    {
+        viewerShown = !viewerShown;
+        RefreshTexts();
+        if (viewerShown) await viewer.ShowAsync(); else viewer.Hide();
     }
 
     private async void Window_Closing(object? sender, CancelEventArgs e)
