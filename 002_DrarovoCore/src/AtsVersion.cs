@@ -65,6 +65,6 @@ public static class AtsVersion
     private static string? ReadFileVersion(string exe)
     {
         var info = FileVersionInfo.GetVersionInfo(exe);
-        return info.FileVersion ?? info.ProductVersion;
+        return string.IsNullOrEmpty(info.FileVersion) ? info.ProductVersion : info.FileVersion;
     }
 }

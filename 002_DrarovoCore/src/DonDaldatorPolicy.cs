@@ -169,6 +169,7 @@ public sealed class DonDaldatorInstaller
                 if (File.Exists(target) && !await Integrity.Matches(target, asset.Size, asset.Sha256, ct)) backup = SafePath.Inside(backups, Guid.NewGuid().ToString("N") + ".scs");
                 staged.Add((asset, temp, target, backup));
             }
+            Directory.CreateDirectory(modDirectory);
             foreach (var item in staged)
             {
                 guard(); SafePath.NoLinks(item.Target, modDirectory);

@@ -3,7 +3,7 @@
  * records how many bytes are known to be on disk. Get first reuses a cached copy. Otherwise
  * RecoverCheckpoint trims the partial file back to the checkpoint, a Range request continues from
  * that point, Write streams the body while saving the checkpoint from time to time, and Finish
- * checks SHA-256. The guard callback runs before writing starts and again at regular points while
+ * checks SHA-256 and moves the file to its final name in the cache. The guard callback runs before writing starts and again at regular points while
  * data arrives.
  */
 using System.Diagnostics;
@@ -38,7 +38,7 @@ public sealed class Downloader(HttpClient http, Action guard)
         // If the recovered bytes already pass Integrity.Matches against the asset hash, the
         // download finishes without sending the request.
         if (offset > 0 && await Integrity.Matches(part, offset, asset.Sha256, ct))
-            return await Finish(part, final + ".checkpoint", asset, progress, ct);
+            return await Finish(part, final, asset, progress, ct);
         if (offset > 0) request.Headers.Range = new(offset, null);
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
         if (asset.Size == 0 && response.StatusCode == System.Net.HttpStatusCode.NotFound)
@@ -57,7 +57,7 @@ public sealed class Downloader(HttpClient http, Action guard)
         response.EnsureSuccessStatusCode();
         await using var input = await response.Content.ReadAsStreamAsync(ct);
         await Write(input, part, final + ".checkpoint", asset, offset, progress, ct);
-        return await Finish(part, final + ".checkpoint", asset, progress, ct);
+        return await Finish(part, final, asset, progress, ct);
     }
 
     private async Task Write(Stream input, string part, string checkpoint, Asset a, long offset, IProgress<Transfer>? progress, CancellationToken ct)
@@ -193,8 +193,9 @@ public sealed class Downloader(HttpClient http, Action guard)
     /// </summary>
     private static void TryDelete(string file) { try { if (File.Exists(file)) File.Delete(file); } catch (IOException) { } catch (UnauthorizedAccessException) { } }
 
-    private static async Task<string> Finish(string part, string checkpoint, Asset a, IProgress<Transfer>? progress, CancellationToken ct)
+    private static async Task<string> Finish(string part, string final, Asset a, IProgress<Transfer>? progress, CancellationToken ct)
     {
+        var checkpoint = final + ".checkpoint";
         // Before this report, the byte counters are set to the full size and the rate to zero,
         // because only the hash check remains.
         progress?.Report(new(a.Name, a.Size, a.Size, 0, "Verificando SHA-256"));
@@ -205,8 +206,9 @@ public sealed class Downloader(HttpClient http, Action guard)
             TryDelete(part); TryDelete(checkpoint);
             throw new InvalidDataException("SHA-256 incorrecto. El archivo no se instalará; Reparar permite descargarlo de nuevo.");
         }
+        File.Move(part, final, true);
         TryDelete(checkpoint);
         progress?.Report(new(a.Name, a.Size, a.Size, 0, "Verificado"));
-        return part;
+        return final;
     }
 }

@@ -81,6 +81,12 @@ public sealed class CoreTests : IDisposable
         dir.Write("game2/bin/win_x64/amtrucks.exe", [0]);
         Assert.Equal("1.53", AtsVersion.Detect([dir["game1"], dir["game2"]], _ => "1.53.2.0"));
         Assert.Null(AtsVersion.Detect([dir["game1"]], _ => "1.53"));
+        // An exe with no FileVersion (read as empty) is labelled by its ProductVersion.
+        var exe = new System.Reflection.Emit.PersistedAssemblyBuilder(new("amtrucks"), typeof(object).Assembly);
+        exe.SetCustomAttribute(new(typeof(System.Reflection.AssemblyInformationalVersionAttribute).GetConstructor([typeof(string)])!, ["1.49.3"]));
+        exe.DefineDynamicModule("amtrucks");
+        exe.Save(dir.Write("game3/bin/win_x64/amtrucks.exe", []));
+        Assert.Equal("1.49", AtsVersion.Detect([dir["game3"]]));
         Assert.Equal("1.61", AtsVersion.ParseMajorMinor("1.61beta"));
         foreach (var refused in new[] { null, "", "beta", "0.9", "1234.5" })
             Assert.Null(AtsVersion.ParseMajorMinor(refused));

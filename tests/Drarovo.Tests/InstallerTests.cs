@@ -30,11 +30,18 @@ public sealed class InstallerTests : IDisposable
         Directory.CreateDirectory(dir["cache"]);
         var path = await downloader.Get(asset, dir["cache"], dir["cache"], null, default);
         Assert.Equal(Make.Mod(asset.Name), File.ReadAllBytes(path));
+        Assert.Equal(Path.Combine(dir["cache"], asset.Name), path);
         Assert.Null(server.LastRange);
 
         // Once the finished file is gone, the next Get starts over instead of trusting a stale checkpoint.
         File.Delete(path);
         Assert.Equal(path, await downloader.Get(asset, dir["cache"], dir["cache"], null, default));
+
+        // A new release under the same name is downloaded afresh, not resumed from the old copy.
+        var release = Make.Bytes(Make.Mod(asset.Name).Length, 77);
+        server.Files[asset.Name] = release;
+        Assert.Equal(release, File.ReadAllBytes(await downloader.Get(Make.Asset(asset.Name, release, asset.Url), dir["cache"], dir["cache"], null, default)));
+        Assert.Null(server.LastRange);
 
         var other = catalog.Mods[1];
         dir.Write("cache/" + other.Name + ".download", Make.Mod(other.Name)[..40]);
@@ -159,7 +166,6 @@ public sealed class InstallerTests : IDisposable
         Assert.All(await installer.Scan(verified, Mods), s => Assert.False(s.Present));
 
         server.Files[DonDaldatorPolicy.Names[2]] = Make.Mod(DonDaldatorPolicy.Names[2]);
-        Directory.CreateDirectory(Mods);
         await installer.Install(verified, Mods, dir["bundle"], null, default);
         Assert.All(await installer.Scan(verified, Mods), s => Assert.True(s.Verified));
         Assert.Equal("4", File.ReadAllText(Path.Combine(installer.StateRoot, "sequence.json")));
