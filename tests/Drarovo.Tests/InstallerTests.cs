@@ -13,9 +13,11 @@ public sealed class InstallerTests : IDisposable
 
     public InstallerTests()
     {
-        catalog = Make.Catalog(server.Url);
+        // One zip for both: its entries carry the time they were written.
+        var zip = Make.Zip(Make.ProfileFiles());
+        catalog = Make.Catalog(server.Url, zip: zip);
         foreach (var name in Policy.ModNames) server.Files[name] = Make.Mod(name);
-        server.Files["Mapa-Evvera.zip"] = Make.Zip(Make.ProfileFiles());
+        server.Files["Mapa-Evvera.zip"] = zip;
     }
 
     public void Dispose() { server.Dispose(); dir.Dispose(); }

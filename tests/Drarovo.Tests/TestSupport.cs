@@ -109,7 +109,8 @@ sealed class LoopbackServer : IDisposable
         }
     }
 
-    public void Dispose() { listener.Stop(); listener.Close(); }
+    // Close alone: a Stop before it makes Close look the port up again, which fails once another test holds it.
+    public void Dispose() => listener.Close();
 }
 
 /// <summary>Collects reports on the reporting thread, unlike Progress, which posts them.</summary>
