@@ -23,7 +23,8 @@ public partial class App : Application
     internal static string DataRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DrarovoLauncher");
     private static string UpdateRoot => Path.Combine(DataRoot, "updates");
     private Mutex? instanceMutex;
-    private readonly CancellationTokenSource pipeCancellation = new();
+    private CancellationTokenSource pipeCancellation = new();
+    private string mutexName = "", pipeName = "";
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -49,16 +50,14 @@ public partial class App : Application
         {
             var sandboxRoot = e.Args is ["--sandbox", var folder] ? Path.GetFullPath(folder) : null;
             var sandbox = sandboxRoot is not null;
-            instanceMutex = new Mutex(true, LauncherInstanceIdentity.MutexName(sandbox, sandboxRoot), out var created);
-            var pipeName = LauncherInstanceIdentity.ActivationPipeName(sandbox, sandboxRoot);
-            if (!created)
+            mutexName = LauncherInstanceIdentity.MutexName(sandbox, sandboxRoot);
+            pipeName = LauncherInstanceIdentity.ActivationPipeName(sandbox, sandboxRoot);
+            if (!HoldInstance())
             {
-                instanceMutex.Dispose(); instanceMutex = null;
                 await SendActivate(pipeName);
                 Shutdown();
                 return;
             }
-            _ = ServePipeAsync(pipeName, pipeCancellation.Token);
             Localization.Load();
             var theme = ThemePalette.LoadAndApply();
             var terms = new TermsAcceptanceStore(Path.Combine(DataRoot, "terms.txt"));
@@ -148,7 +147,7 @@ public partial class App : Application
 
     /// <summary>
     /// Answers InstanceControl: CLOSE gets ACK, then CLOSING or DECLINED by the user's choice;
-    /// ACTIVATE brings the main window to the front. Runs on the UI thread until released.
+    /// ACTIVATE brings the open window to the front. Runs on the UI thread until released.
     /// </summary>
     private async Task ServePipeAsync(string pipeName, CancellationToken ct)
     {
@@ -161,26 +160,43 @@ public partial class App : Application
                 using var reader = new StreamReader(server);
                 await using var writer = new StreamWriter(server) { AutoFlush = true };
                 var command = await reader.ReadLineAsync(ct);
-                if (command == "ACTIVATE" && MainWindow is { } window)
+                // The open window: the main one, or before it the terms or update window (MainWindow
+                // may still name a closed one). Both commands restore it and bring it forward.
+                var window = Windows.OfType<Window>().FirstOrDefault(w => w.IsVisible);
+                if (window is not null && command is "ACTIVATE" or "CLOSE")
                 {
                     if (window.WindowState == WindowState.Minimized) window.WindowState = WindowState.Normal;
                     window.Activate();
                 }
-                else if (command == "CLOSE")
+                if (command == "CLOSE")
                 {
                     await writer.WriteLineAsync("ACK");
-                    var close = DrarovoDialog.Show(MainWindow, "Se va a instalar una actualización de Drarovo Launcher. ¿Cerrar el launcher ahora?",
+                    var close = DrarovoDialog.Show(window, "Se va a instalar una actualización de Drarovo Launcher. ¿Cerrar el launcher ahora?",
                         "Actualización del launcher", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
                     await writer.WriteLineAsync(close ? "CLOSING" : "DECLINED");
+                    // The main window closes after its running work; before it, the program ends.
                     if (close)
                     {
-                        if (MainWindow is { } main) main.Close(); else Shutdown();
+                        if (MainWindow is MainWindow main) main.Close(); else Shutdown();
                     }
                 }
             }
             catch (OperationCanceledException) { return; }
             catch (IOException) { }
         }
+    }
+
+    /// <summary>
+    /// Takes the single-instance mutex and starts the pipe server; false, holding nothing, when
+    /// another launcher of the same identity has it.
+    /// </summary>
+    internal bool HoldInstance()
+    {
+        instanceMutex = new Mutex(true, mutexName, out var created);
+        if (!created) { instanceMutex.Dispose(); instanceMutex = null; return false; }
+        pipeCancellation = new();
+        _ = ServePipeAsync(pipeName, pipeCancellation.Token);
+        return true;
     }
 
     /// <summary>

@@ -152,7 +152,7 @@ public partial class MainWindow : Window
                 HandleError(ex);
             }
         }
-        ProfileButton.IsEnabled = catalog is not null && operation is null;
+        ProfileButton.IsEnabled = catalog is not null && modDirectory is not null && operation is null;
         RefreshTexts();
     }
 
@@ -232,12 +232,13 @@ public partial class MainWindow : Window
             paused[row.Name] = row.Percent;
             cancellation?.Cancel();
         }
-        else if (paused.Remove(row.Name)) await InstallAsync([row.Name]);
+        else if (paused.ContainsKey(row.Name)) await InstallAsync([row.Name]);
     }
 
     private async Task InstallAsync(IReadOnlyList<string> names)
     {
-        if (names.Count == 0) return;
+        // With an operation running, RunAsync starts nothing, so the pauses stay.
+        if (names.Count == 0 || operation is not null) return;
         foreach (var name in names) paused.Remove(name);
         await RunAsync(async ct =>
         {
@@ -280,10 +281,11 @@ public partial class MainWindow : Window
         cancellation = cts;
         foreach (var row in rows) row.SetOperationRunning(true);
         ProfileButton.IsEnabled = false;
-        operation = work(cts.Token);
-        RefreshTexts();
         try
         {
+            // Inside the try: a synchronous work such as Remove throws here.
+            operation = work(cts.Token);
+            RefreshTexts();
             await operation;
         }
         catch (OperationCanceledException)
@@ -327,6 +329,8 @@ public partial class MainWindow : Window
         if (result == ElevatedLaunchResult.Started) { Close(); return; }
         DrarovoDialog.Show(this, result == ElevatedLaunchResult.Cancelled ? "Se canceló el reinicio como administrador." : "No se pudo reiniciar Drarovo Launcher como administrador.",
             "Permisos insuficientes", MessageBoxButton.OK, MessageBoxImage.Warning);
+        // This launcher stays open, so it holds its instance again.
+        ((App)Application.Current).HoldInstance();
     }
 
     private void Theme_Changed(object sender, SelectionChangedEventArgs e)

@@ -76,13 +76,11 @@ public sealed class ModRow : INotifyPropertyChanged
     public bool TransferVisible => Busy || Paused;
     public string TransferAction => Localization.T(Busy ? "Pausar" : "Reanudar");
 
-    public void RefreshLanguage()
-    {
-        // Only the translated texts are announced here. They call Localization.T again when they
-        // are read.
-        foreach (var p in new[] { nameof(DisplayStatus), nameof(DisplayLabel), nameof(TransferAction), nameof(FavoriteTooltip) })
-            PropertyChanged?.Invoke(this, new(p));
-    }
+    /// <summary>
+    /// ApplyActions builds the progress text again and announces every text; the translated ones
+    /// call Localization.T again when they are read.
+    /// </summary>
+    public void RefreshLanguage() => ApplyActions();
     public Brush IndicatorBrush { get; private set; } = PaletteResources.Get("DrarovoSubtleTextBrush");
     public EvveraRowState State { get; private set; }
     public bool CanDownload { get; private set; }
@@ -155,7 +153,7 @@ public sealed class ModRow : INotifyPropertyChanged
         };
         // Every property is announced, including the computed ones, because Set and
         // SetOperationRunning can change any of them.
-        foreach (var p in new[] { nameof(Status), nameof(DisplayStatus), nameof(DisplayLabel), nameof(StatusGlyph), nameof(StatusBrush), nameof(ProgressText), nameof(Percent), nameof(Busy), nameof(Indeterminate), nameof(Ready), nameof(IndicatorBrush), nameof(Installed), nameof(Missing), nameof(Paused), nameof(TransferVisible), nameof(TransferAction), nameof(State), nameof(CanDownload), nameof(CanUpdate), nameof(CanRemove), nameof(TransferSlot), nameof(DownloadSlotVisible), nameof(ProgressVisible), nameof(ShineVisible) })
+        foreach (var p in new[] { nameof(Status), nameof(DisplayStatus), nameof(DisplayLabel), nameof(StatusGlyph), nameof(StatusBrush), nameof(ProgressText), nameof(Percent), nameof(Busy), nameof(Indeterminate), nameof(Ready), nameof(IndicatorBrush), nameof(Installed), nameof(Missing), nameof(Paused), nameof(TransferVisible), nameof(TransferAction), nameof(State), nameof(CanDownload), nameof(CanUpdate), nameof(CanRemove), nameof(TransferSlot), nameof(DownloadSlotVisible), nameof(ProgressVisible), nameof(ShineVisible), nameof(FavoriteTooltip), nameof(FavoriteBrush) })
             PropertyChanged?.Invoke(this, new(p));
     }
 
