@@ -3,8 +3,8 @@
  * records how many bytes are known to be on disk. Get first reuses a cached copy. Otherwise
  * RecoverCheckpoint trims the partial file back to the checkpoint, a Range request continues from
  * that point, Write streams the body while saving the checkpoint from time to time, and Finish
- * checks SHA-256 and moves the file to its final name in the cache. The guard callback runs before writing starts and again at regular points while
- * data arrives.
+ * checks SHA-256 and moves the file to its final name in the cache. The guard callback runs
+ * before writing starts and again at regular points while data arrives.
  */
 using System.Diagnostics;
 using System.Globalization;
