@@ -73,7 +73,7 @@ public static class AtsOriginal
     /// <summary>
     /// When published is false, all three actions report NotPublished, whatever installed is.
     /// </summary>
-    public static (ActionState Use, ActionState Install, ActionState Modify) Evaluate(bool installed, bool published) => !published ? (ActionState.NotPublished, ActionState.NotPublished, ActionState.NotPublished) : !installed ? (ActionState.Enabled, ActionState.NotInstalled, ActionState.NotInstalled) : (ActionState.AlreadyInstalled, ActionState.Enabled, ActionState.Enabled);
+    public static (ActionState Use, ActionState Install, ActionState Modify) Evaluate(bool installed, bool published) => !published ? (ActionState.NotPublished, ActionState.NotPublished, ActionState.NotPublished) : !installed ? (ActionState.NotInstalled, ActionState.Enabled, ActionState.NotInstalled) : (ActionState.Enabled, ActionState.AlreadyInstalled, ActionState.Enabled);
     private static void ValidateHash(long size, string sha256, long maxSize)
     {
         // The hash must be exactly 64 lowercase hex characters, and the size must be at least 1

@@ -46,9 +46,10 @@ public sealed class Downloader(HttpClient http, Action guard)
         if (offset > 0 && response.StatusCode == System.Net.HttpStatusCode.PartialContent
             && !Integrity.ValidContentRange(response.Content.Headers.ContentRange, offset, asset.Size))
             throw new InvalidDataException("Rango de descarga no válido.");
-        // Any reply other than 206 means the server ignored the Range header, so the download
-        // restarts from byte zero and the stale partial file is deleted.
-        if (offset > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent) { offset = 0; TryDelete(part); }
+        // A success other than 206 means the server ignored the Range header, and a 416 that the
+        // partial no longer fits, so the download restarts from byte zero and the stale partial
+        // file is deleted. Any other error status throws first and keeps the partial for later.
+        if (offset > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent) { if (response.StatusCode != System.Net.HttpStatusCode.RequestedRangeNotSatisfiable) response.EnsureSuccessStatusCode(); offset = 0; TryDelete(part); }
         if (offset == 0) await StoreCheckpoint(final + ".checkpoint", 0, ct);
         // The advertised length must equal the bytes still missing. For example, with Size 100 and
         // offset 40, Content-Length must be 60.

@@ -148,10 +148,11 @@ public sealed class LauncherUpdateDownloader
             FileOptions.SequentialScan | FileOptions.Asynchronous);
         // The checkpoint, not the file length, decides where to resume. A longer .part is
         // truncated back to the commit, since bytes after the last flush may not be on disk. A
-        // shorter .part or an out-of-range value restarts from zero. Example: committed 64 MiB
-        // with a 70 MiB file truncates to 64 MiB and requests bytes=67108864-.
+        // shorter .part, an out-of-range value or a full commit (no range is left to request)
+        // restarts from zero. Example: committed 64 MiB with a 70 MiB file truncates to 64 MiB
+        // and requests bytes=67108864-.
         var start = checkpoint.CommittedBytes;
-        if (start < 0 || start > signed.Manifest.Installer.Size || output.Length < start)
+        if (start < 0 || start >= signed.Manifest.Installer.Size || output.Length < start)
         {
             output.SetLength(0);
             start = 0;
@@ -187,7 +188,7 @@ public sealed class LauncherUpdateDownloader
             {
                 output.SetLength(0);
                 output.Position = 0;
-                lastCheckpoint = start = received = 0;
+                lastCheckpoint = start = received = speedStart = 0;
                 await WriteCheckpoint(checkpointPath, checkpoint with { CommittedBytes = 0 }, ct);
             }
             else if (received > 0)

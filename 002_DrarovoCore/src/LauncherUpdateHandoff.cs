@@ -36,7 +36,7 @@ public static class LauncherUpdateHandoff
         File.Copy(currentExecutable, helper, overwrite: true);
         // ArgumentList quotes each value separately, so paths with spaces arrive as single
         // arguments.
-        var started = Process.Start(new ProcessStartInfo(helper)
+        using var started = Process.Start(new ProcessStartInfo(helper)
         {
             UseShellExecute = false,
             CreateNoWindow = true,

@@ -1,6 +1,6 @@
 /*
  * Works out whether a game root's mod folder may be written to, and where. Describe sorts the
- * folder into Plain, Refused or Redirected by checking for a reparse point, resolving its final
+ * folder into Plain, Refused or Redirected by checking for a reparse point, resolving its link
  * target and rejecting chained links and targets inside or above the root. Resolve turns that
  * verdict into a write path or an exception. For a Redirected folder the caller gets the user's
  * consent, stores it with ModFolderAuthorization.Save, and on later runs passes the value returned
@@ -76,10 +76,10 @@ public static class ModFolder
         string target;
         try
         {
-            // Follows the whole chain to the last target, and falls back to the immediate link
-            // text if that yields null.
+            // Follows one hop only, so a chain shows as a target that is itself a link, and falls
+            // back to the immediate link text if that yields null.
             target = Path.GetFullPath(
-                (info.ResolveLinkTarget(returnFinalTarget: true)?.FullName)
+                (info.ResolveLinkTarget(returnFinalTarget: false)?.FullName)
                 ?? info.LinkTarget);
         }
         catch (IOException ex)
@@ -94,7 +94,7 @@ public static class ModFolder
                 "El destino no existe o no es una carpeta.");
 
         var targetInfo = new DirectoryInfo(target);
-        // Rejects a final target that is itself a reparse point.
+        // Rejects a target that is itself a reparse point, so links are never chained.
         if ((targetInfo.Attributes & FileAttributes.ReparsePoint) != 0)
             return new(ModFolderKind.Refused, modPath, target, false,
                 "El destino final también es un enlace; no se permite encadenar enlaces.");

@@ -39,8 +39,8 @@ public sealed class CoreTests : IDisposable
         Directory.CreateDirectory(dir["profiles/" + AtsOriginal.ProfileFolder]);
         Assert.True(AtsOriginal.IsInstalled(["/nonexistent", dir.Path]));
         Assert.Equal((AtsOriginal.ActionState.NotPublished, AtsOriginal.ActionState.NotPublished, AtsOriginal.ActionState.NotPublished), AtsOriginal.Evaluate(true, false));
-        Assert.Equal((AtsOriginal.ActionState.Enabled, AtsOriginal.ActionState.NotInstalled, AtsOriginal.ActionState.NotInstalled), AtsOriginal.Evaluate(false, true));
-        Assert.Equal((AtsOriginal.ActionState.AlreadyInstalled, AtsOriginal.ActionState.Enabled, AtsOriginal.ActionState.Enabled), AtsOriginal.Evaluate(true, true));
+        Assert.Equal((AtsOriginal.ActionState.NotInstalled, AtsOriginal.ActionState.Enabled, AtsOriginal.ActionState.NotInstalled), AtsOriginal.Evaluate(false, true));
+        Assert.Equal((AtsOriginal.ActionState.Enabled, AtsOriginal.ActionState.AlreadyInstalled, AtsOriginal.ActionState.Enabled), AtsOriginal.Evaluate(true, true));
     }
 
     private static readonly (string Name, string ProfileName, string Folder, string Zip)[] Official =

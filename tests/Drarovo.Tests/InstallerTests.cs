@@ -56,6 +56,11 @@ public sealed class InstallerTests : IDisposable
         server.Range = RangeMode.Wrong;
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => downloader.Get(third, dir["cache"], dir["cache"], null, default));
         Assert.Contains("Rango", error.Message);
+
+        // A server error while resuming keeps the partial for the next Get.
+        var failing = new Downloader(new HttpClient(new StubHandler(System.Net.HttpStatusCode.ServiceUnavailable, [])), () => { });
+        await Assert.ThrowsAsync<HttpRequestException>(() => failing.Get(third, dir["cache"], dir["cache"], null, default));
+        Assert.True(File.Exists(dir["cache/" + third.Name + ".download"]));
     }
 
     [Fact]
