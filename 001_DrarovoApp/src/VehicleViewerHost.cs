@@ -38,9 +38,10 @@ sealed class VehicleViewerHost
     private readonly DispatcherTimer timeout;
     /// <summary>
     /// started is set once and never reset, so setup runs only once; suspended records whether
-    /// TrySuspendAsync succeeded, so ShowAsync knows to call Resume.
+    /// TrySuspendAsync succeeded, so ShowAsync knows to call Resume; hidden records a Hide that no
+    /// ShowAsync has undone, so a late navigation does not show the view.
     /// </summary>
-    private bool started, suspended;
+    private bool started, suspended, hidden;
     private string language = "es";
 
     public VehicleViewerState State { get; private set; }
@@ -155,7 +156,8 @@ sealed class VehicleViewerHost
                 core.NavigationCompleted += (_, e) =>
                 {
                     if (!e.IsSuccess) { Fail(); return; }
-                    view.Visibility = Visibility.Visible;
+                    // A view that was hidden or has failed meanwhile stays hidden.
+                    if (!hidden && State != VehicleViewerState.Failed) view.Visibility = Visibility.Visible;
                     // Sends the labels again in case the language changed after Navigate was
                     // called.
                     _ = ApplyViewerLanguageAsync();
@@ -179,6 +181,7 @@ sealed class VehicleViewerHost
             }
             else if (State != VehicleViewerState.Failed)
             {
+                hidden = false;
                 view.Visibility = Visibility.Visible;
                 if (suspended) { view.CoreWebView2?.Resume(); suspended = false; }
             }
@@ -192,6 +195,7 @@ sealed class VehicleViewerHost
     public async void Hide()
     {
         if (State is VehicleViewerState.Idle or VehicleViewerState.Failed) return;
+        hidden = true;
         view.Visibility = Visibility.Hidden;
         if (State == VehicleViewerState.Ready && view.CoreWebView2 is not null)
         {
