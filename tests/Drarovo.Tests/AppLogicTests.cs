@@ -1,5 +1,5 @@
 /*
- * The App's WPF-free logic, compiled in from 001_DrarovoApp: row and primary-action rules,
+ * The App's WPF-free logic, compiled in from Drarovo.App: row and primary-action rules,
  * favourites, elevation, remote fetch, shutdown, terms, instance identity and the policy texts.
  */
 using Drarovo.App;
