@@ -12,7 +12,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using FileMode = System.IO.FileMode;
 
 namespace Drarovo.Core;
 

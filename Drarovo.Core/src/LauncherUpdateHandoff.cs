@@ -7,7 +7,6 @@
  */
 using System.Diagnostics;
 using System.IO;
-using File = System.IO.File;
 
 namespace Drarovo.Core;
 

@@ -8,8 +8,6 @@
  * is gone.
  */
 using System.IO;
-using Directory = System.IO.Directory;
-using FileMode = System.IO.FileMode;
 
 namespace Drarovo.Core;
 
