@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Drarovo.App;
 
@@ -119,7 +120,5 @@ public static class EvveraRowPolicy
     /// </summary>
     public static IReadOnlyList<string> NamesToUpdate(
         IEnumerable<(string Name, EvveraRowState State)> rows)
-        => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(rows, row => row.State == EvveraRowState.Damaged),
-            row => row.Name));
+        => rows.Where(row => row.State == EvveraRowState.Damaged).Select(row => row.Name).ToList();
 }

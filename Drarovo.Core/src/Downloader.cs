@@ -32,8 +32,7 @@ public sealed class Downloader(HttpClient http, Action guard)
         // cannot be mistaken for a finished download.
         if (File.Exists(final)) { TryDelete(final); TryDelete(final + ".checkpoint"); }
         var part = SafePath.Inside(bundle, asset.Name + ".download");
-        var resumedCount = await RecoverCheckpoint(part, final + ".checkpoint", asset.Size, ct);
-        long offset = resumedCount;
+        long offset = await RecoverCheckpoint(part, final + ".checkpoint", asset.Size, ct);
         using var request = new HttpRequestMessage(HttpMethod.Get, asset.Url);
         // If the recovered bytes already pass Integrity.Matches against the asset hash, the
         // download finishes without sending the request.

@@ -50,8 +50,8 @@ public static class LauncherProfiles
         if (json.Length > 262144 || signature.Length != 64 || string.IsNullOrWhiteSpace(publicKey)) throw new InvalidDataException("Firma Ed25519 o catálogo de perfiles no válido.");
         // Strips PEM armour and line breaks, leaving base64 SubjectPublicKeyInfo for
         // PublicKeyFactory; non-Ed25519 keys are rejected next.
-        var pem = publicKey.Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----", "").Replace("\r", "").Replace("\n", "").Trim();
-        if (PublicKeyFactory.CreateKey(Convert.FromBase64String(pem)) is not Ed25519PublicKeyParameters key) throw new InvalidDataException("Se requiere una clave Ed25519.");
+        var base64 = publicKey.Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----", "").Replace("\r", "").Replace("\n", "").Trim();
+        if (PublicKeyFactory.CreateKey(Convert.FromBase64String(base64)) is not Ed25519PublicKeyParameters key) throw new InvalidDataException("Se requiere una clave Ed25519.");
         // The signature is checked over the exact received bytes before deserializing, so content
         // that fails verification is never parsed.
         var verifier = new Ed25519Signer(); verifier.Init(false, key); verifier.BlockUpdate(json, 0, json.Length);
