@@ -79,7 +79,7 @@ public static class Policy
    var test=sandbox&&u.Scheme==Uri.UriSchemeHttp&&u.IsLoopback&&u.UserInfo.Length==0&&u.Fragment.Length==0;if(!official&&!test)throw new InvalidDataException("Origen de descarga no autorizado.");
   }
   // Caps the profile archive at 8,000,000 bytes and requires exactly three inner files.
-  if(c.Profile.Size>8000000||c.Profile.Files.Count!=3)throw new InvalidDataException("Perfil fuera de límites.");
+  if(c.Profile.Size>8000000||c.Profile.Files.Count!=ProfileFiles.Length)throw new InvalidDataException("Perfil fuera de límites.");
   foreach(var a in c.Profile.Files){ValidateHash(a);if(a.Size>16000000)throw new InvalidDataException("Perfil demasiado grande.");}
  }
  /// <summary>

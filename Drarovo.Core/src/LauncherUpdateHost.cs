@@ -94,10 +94,11 @@ public static class LauncherUpdateHost
             restart(launcherPath);
             return 0;
         }
-        // Rollback runs only when a .rollback copy exists and the exit code is neither 20 nor 21.
+        // Rollback runs only when a .rollback copy exists and the exit code is neither of
+        // LauncherCloser's refusals, Declined or NotClosed.
         // A rollback whose elevation is declined is not reported as its own failure.
         var rollbackCandidate = launcherPath + ".rollback";
-        var recoverableExitCode = result.ExitCode is 20 or 21;
+        var recoverableExitCode = result.ExitCode is LauncherCloser.Declined or LauncherCloser.NotClosed;
         if (File.Exists(rollbackCandidate) && !recoverableExitCode)
         {
             var rollback = await installer.RunAsync(installerPath, directory, rollback: true, ct);
